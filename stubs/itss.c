@@ -67,6 +67,12 @@ static size_t wlen(const WCHAR *s)
     return n;
 }
 
+/* chmlib ends a folder's path with '/'. */
+static int folder(const char *path)
+{
+    return path[strlen(path) - 1] == '/';
+}
+
 static uint32_t AddRef(Obj *o)
 {
     return __atomic_add_fetch(&o->refs, 1, __ATOMIC_SEQ_CST);
@@ -153,7 +159,7 @@ static HRESULT Next(Obj *e, uint32_t celt, STATSTG *st, uint32_t *fetched)
         Entry *it = &e->items[e->pos];
         size_t size = (wlen(it->name) + 1) * sizeof(WCHAR);
         st[n].pwcsName = memcpy(malloc(size), it->name, size); /* the caller frees it */
-        st[n].type = it->ui.path[strlen(it->ui.path) - 1] == '/' ? 1 : 2;
+        st[n].type = folder(it->ui.path) ? 1 : 2;
         st[n].cbSize = it->ui.length;
     }
     if (fetched) *fetched = n;
@@ -176,7 +182,7 @@ static int collect(struct chmFile *h, struct chmUnitInfo *ui, void *context)
     e->items = realloc(e->items, (e->count + 1) * sizeof(Entry));
     e->items[e->count].ui = *ui;
     /* The name is the path within the folder, without a folder's trailing '/'. */
-    e->items[e->count++].name = (WCHAR *)convert("UTF-16LE", "UTF-8", ui->path + skip, len - (ui->path[skip + len - 1] == '/'));
+    e->items[e->count++].name = (WCHAR *)convert("UTF-16LE", "UTF-8", ui->path + skip, len - folder(ui->path));
     return CHM_ENUMERATOR_CONTINUE;
 }
 
@@ -199,7 +205,7 @@ static int same(const WCHAR *a, const WCHAR *b)
 
 static Slot storageVtbl[];
 
-static HRESULT OpenChild(Obj *st, const WCHAR *name, int folder, Obj **out)
+static HRESULT OpenChild(Obj *st, const WCHAR *name, int isFolder, Obj **out)
 {
     Obj *e;
     HRESULT hr = STG_E_FILENOTFOUND;
@@ -207,8 +213,8 @@ static HRESULT OpenChild(Obj *st, const WCHAR *name, int folder, Obj **out)
     EnumElements(st, 0, NULL, 0, &e);
     for (uint64_t i = 0; i < e->count && hr; i++) {
         struct chmUnitInfo *ui = &e->items[i].ui;
-        if ((ui->path[strlen(ui->path) - 1] == '/') == folder && same(e->items[i].name, name)) {
-            *out = folder ? make(storageVtbl, &IID_IStorage, st->chm, ui->path) : make(streamVtbl, &IID_IStream, st->chm, NULL);
+        if (folder(ui->path) == isFolder && same(e->items[i].name, name)) {
+            *out = isFolder ? make(storageVtbl, &IID_IStorage, st->chm, ui->path) : make(streamVtbl, &IID_IStream, st->chm, NULL);
             (*out)->ui = *ui;
             hr = S_OK;
         }
