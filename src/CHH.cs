@@ -59,36 +59,46 @@ namespace ValsaTia.Components
             System.Runtime.InteropServices.ComTypes.STATSTG stg;
             IEnumSTATSTG emun = null;
             int celtFetched = 0;
+            // A path that ends at a storage, or an empty one, names no stream.
+            if (first == res.Length)
+                return null;
             storage.EnumElements(0, IntPtr.Zero, 0, out emun);
-            emun.Reset();
-            // Next returns 0 only while it still fetched the one requested element, so the loop
-            // ends at the end of the enumeration.
-            while (emun.Next(1, out stg, out celtFetched) == 0)
+            try
             {
-                string name = stg.pwcsName.ToUpper();
-                if (name == res[first])
+                emun.Reset();
+                // Next returns 0 only while it still fetched the one requested element, so the loop
+                // ends at the end of the enumeration.
+                while (emun.Next(1, out stg, out celtFetched) == 0)
                 {
-                    // Element type 1 is a nested storage and type 2 is a stream; any other type is
-                    // skipped.
-                    if (stg.type == 1)
+                    string name = stg.pwcsName.ToUpper();
+                    if (name == res[first])
                     {
-                        IStorage subStg = storage.OpenStorage(stg.pwcsName, IntPtr.Zero, (uint)(STGM.READ | STGM.SHARE_EXCLUSIVE), IntPtr.Zero, 0);
-                        try
+                        // Element type 1 is a nested storage and type 2 is a stream; any other type is
+                        // skipped.
+                        if (stg.type == 1)
                         {
-                            // The sub-storage is released on the way out, whether or not the
-                            // deeper lookup found the stream.
-                            return Find(subStg, res, first + 1);
+                            IStorage subStg = storage.OpenStorage(stg.pwcsName, IntPtr.Zero, (uint)(STGM.READ | STGM.SHARE_EXCLUSIVE), IntPtr.Zero, 0);
+                            try
+                            {
+                                // The sub-storage is released on the way out, whether or not the
+                                // deeper lookup found the stream.
+                                return Find(subStg, res, first + 1);
+                            }
+                            finally
+                            {
+                                Marshal.ReleaseComObject(subStg);
+                            }
                         }
-                        finally
+                        else if (stg.type == 2)
                         {
-                            Marshal.ReleaseComObject(subStg);
+                            return storage.OpenStream(name,IntPtr.Zero, (uint)(STGM.READ | STGM.SHARE_EXCLUSIVE), 0);
                         }
-                    }
-                    else if (stg.type == 2)
-                    {
-                        return storage.OpenStream(name,IntPtr.Zero, (uint)(STGM.READ | STGM.SHARE_EXCLUSIVE), 0);
                     }
                 }
+            }
+            finally
+            {
+                Marshal.ReleaseComObject(emun);
             }
             // Reached when no element at this level matches the current segment.
             return null;
@@ -123,7 +133,16 @@ namespace ValsaTia.Components
 
         public override bool CanSeek => true;
 
-        public override bool CanWrite => true;
+        public override bool CanWrite
+        {
+            get {
+                if (_stream == null) return false;
+                System.Runtime.InteropServices.ComTypes.STATSTG stat;
+                // The access mode the stream was opened with tells whether it takes writes.
+                _stream.Stat(out stat, 1);
+                return (stat.grfMode & (int)(STGM.WRITE | STGM.READWRITE)) != 0;
+            }
+        }
 
         public override long Length
         {

@@ -9,6 +9,8 @@ namespace ValsaTia.Components
     public enum STGM
     {
         READ = 0x0,
+        WRITE = 0x1,
+        READWRITE = 0x2,
         SHARE_EXCLUSIVE = 0x10,
         SHARE_DENY_WRITE = 0x20
     }
