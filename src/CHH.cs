@@ -57,18 +57,18 @@ namespace ValsaTia.Components
         private static IStream Find(IStorage storage, string[] res, int first)
         {
             System.Runtime.InteropServices.ComTypes.STATSTG stg;
-            IEnumSTATSTG emun = null;
+            IEnumSTATSTG enumerator = null;
             int celtFetched = 0;
             // A path that ends at a storage, or an empty one, names no stream.
             if (first == res.Length)
                 return null;
-            storage.EnumElements(0, IntPtr.Zero, 0, out emun);
+            storage.EnumElements(0, IntPtr.Zero, 0, out enumerator);
             try
             {
-                emun.Reset();
+                enumerator.Reset();
                 // Next returns 0 only while it still fetched the one requested element, so the loop
                 // ends at the end of the enumeration.
-                while (emun.Next(1, out stg, out celtFetched) == 0)
+                while (enumerator.Next(1, out stg, out celtFetched) == 0)
                 {
                     string name = stg.pwcsName.ToUpper();
                     if (name == res[first])
@@ -98,7 +98,7 @@ namespace ValsaTia.Components
             }
             finally
             {
-                Marshal.ReleaseComObject(emun);
+                Marshal.ReleaseComObject(enumerator);
             }
             // Reached when no element at this level matches the current segment.
             return null;
