@@ -2,7 +2,6 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
-using ValsaTia.Components;
 using System.IO;
 using System.Security;
 
@@ -165,8 +164,8 @@ namespace ValsaTia.Components
         public override long Position
         {
             // Seeking zero bytes from the current position returns the position without moving it.
-            get { return Seek(0, System.IO.SeekOrigin.Current); }
-            set { Seek(value, System.IO.SeekOrigin.Begin); }
+            get { return Seek(0, SeekOrigin.Current); }
+            set { Seek(value, SeekOrigin.Begin); }
         }
 
         public override long Seek(long offset, SeekOrigin origin)
