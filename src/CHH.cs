@@ -200,10 +200,9 @@ namespace ValsaTia.Components
             GCHandle h = default(GCHandle);
             try
             {
-                Int32 read1 = 0;
                 // Same pinned-box pattern: the native call writes the number of bytes read into
                 // the box.
-                h = GCHandle.Alloc(read1, GCHandleType.Pinned);
+                h = GCHandle.Alloc(0, GCHandleType.Pinned);
                 IntPtr ptr = h.AddrOfPinnedObject();
                 if (offset != 0) // Read does not support an offset, so we need to read into a temporary buffer, and then copy
                 {
@@ -238,10 +237,9 @@ namespace ValsaTia.Components
             }
             else
             {
-                int length = count;
-                byte[] data = new byte[length];
-                Array.Copy(buffer, offset, data, 0, length);
-                _stream.Write(data, length, IntPtr.Zero);
+                byte[] data = new byte[count];
+                Array.Copy(buffer, offset, data, 0, count);
+                _stream.Write(data, count, IntPtr.Zero);
             }
         }
 
